@@ -1,0 +1,9 @@
+namespace PDF2PNGUI {
+    
+    
+    /// <summary>
+    /// App
+    /// </summary>
+    public partial class App : System.Windows.Application {
+    }
+}
