@@ -18,6 +18,8 @@ using Windows.Graphics.Imaging;
 using Windows.Media.Ocr;
 using Windows.Storage.Streams;
 using Application = System.Windows.Application;
+using BitmapEncoder = System.Windows.Media.Imaging.BitmapEncoder;
+using BitmapFrame = System.Windows.Media.Imaging.BitmapFrame;
 using DataFormats = System.Windows.DataFormats;
 using DragDropEffects = System.Windows.DragDropEffects;
 using FolderBrowserDialog = System.Windows.Forms.FolderBrowserDialog;
