@@ -211,6 +211,7 @@ namespace PDF2PNGUI
 							if (!ocrRecognize) continue;
 
 							if (engine == null) engine = OcrEngine.TryCreateFromUserProfileLanguages();
+							if (engine == null) continue;
 
 							var text = await RecognizeFromBitmapAsync(engine, bmpsource);
 
