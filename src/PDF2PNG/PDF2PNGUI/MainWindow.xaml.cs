@@ -148,7 +148,7 @@ namespace PDF2PNGUI
 				return;
 			}
 
-			var extension = (SpnlFormat.Children.OfType<System.Windows.Controls.RadioButton>().Where(x => x.IsChecked == true).FirstOrDefault())?.Tag as string ?? "png";
+			var extension = SpnlFormat.Children.OfType<System.Windows.Controls.RadioButton>().Where(x => x.IsChecked == true).FirstOrDefault()?.Tag as string ?? "png";
 
 			try
 			{
@@ -375,7 +375,6 @@ namespace PDF2PNGUI
 		{
 			var dialog = new FolderBrowserDialog();
 			dialog.Description = title;
-			dialog.SelectedPath = current;
 
 			if (string.IsNullOrEmpty(current))
 			{
